@@ -9,7 +9,7 @@ namespace Cannoli.UniversalSettings
 {
     public class SqlWithCacheSettingsProvider : ISettingsProvider
     {
-        private readonly Dictionary<string, string> _cache=new Dictionary<string, string>();
+        private readonly Dictionary<string, string> _cache=new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase);
         private readonly SqlRepository _sqlRepository;
         private bool _isDirty;
 
@@ -54,6 +54,15 @@ namespace Cannoli.UniversalSettings
                     keyValuePair.Value,
                      _sqlRepository.UserToken
                 });
+            }
+            using (SqlConnection cn = new SqlConnection(_sqlRepository.ConnectionString))
+            {
+                cn.Open();
+                using (SqlCommand cmd = new SqlCommand("DELETE FROM Settings WHERE userIdentifier = @id", cn))
+                {
+                    cmd.Parameters.AddWithValue("@id", _sqlRepository.UserToken ?? "");
+                    cmd.ExecuteNonQuery();
+                }
             }
             using (SqlBulkCopy sqlBulkCopy = new SqlBulkCopy(_sqlRepository.ConnectionString))
             {
