@@ -48,6 +48,7 @@ namespace Cannoli.UniversalSettings
             if (string.IsNullOrEmpty(i_Filename)) throw new Exception("Filename cannot be null or empty");
 
             FileName = i_Filename;
+            Scope = i_Scope;
 
             if (!Path.IsPathRooted(FileName))
             {
