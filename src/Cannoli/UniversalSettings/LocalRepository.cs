@@ -63,7 +63,7 @@ namespace Cannoli.UniversalSettings
                         startFolder = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
                         break;
                 }
-                FileName = Path.Combine(startFolder, string.Format("{0}\\{1}\\{2}", i_CompanyName, i_ProductName, FileName));
+                FileName = Path.Combine(startFolder, i_CompanyName, i_ProductName, FileName);
             }
         }
 
