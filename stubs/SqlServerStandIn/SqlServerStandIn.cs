@@ -31,7 +31,7 @@ namespace Cannoli.Stubs
         }
 
         /// <summary>
-        /// Opens the database (once, running the schema file if given) and listens; returns the port (0 picks a free one)
+        /// Opens the in-memory database (running the schema file if given) and listens; returns the port (0 picks a free one)
         /// </summary>
         public static int Start(int i_Port, string i_SchemaFile)
         {
@@ -231,7 +231,7 @@ namespace Cannoli.Stubs
         {
             // COLMETADATA: INT for SQLite's integers, else NVARCHAR of the declared length
             DataTable schema = i_Reader.GetSchemaTable();
-            int[] lengths = new int[i_Reader.FieldCount];
+            int[] lengths = new int[i_Reader.FieldCount]; // 0 marks an INT column
             i_Writer.Write((byte)0x81);
             i_Writer.Write((ushort)lengths.Length);
             for (int i = 0; i < lengths.Length; i++)
@@ -309,15 +309,15 @@ namespace Cannoli.Stubs
 
         #region Packets
 
-        private static byte[] ReadMessage(Stream i_Stream, out byte o_Type)
+        private static byte[] ReadMessage(Stream i_Stream, out byte i_Type)
         {
             MemoryStream message = new MemoryStream();
             byte[] header = new byte[8];
-            o_Type = 0;
+            i_Type = 0;
             do
             {
                 if (i_Stream.ReadAtLeast(header, 8, false) < 8) return null;
-                o_Type = header[0];
+                i_Type = header[0];
                 byte[] payload = new byte[(header[2] << 8 | header[3]) - 8];
                 i_Stream.ReadExactly(payload);
                 message.Write(payload);
