@@ -4,6 +4,7 @@ using Cannoli.Stubs;
 using Cannoli.UniversalSettings;
 using Xunit;
 
+// Settings is static: the tests run one at a time
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Cannoli.Tests
