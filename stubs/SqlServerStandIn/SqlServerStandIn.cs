@@ -184,13 +184,14 @@ namespace Cannoli.Stubs
                 columns.Add(Encoding.Unicode.GetString(i_Message, position + 1, i_Message[position] * 2));
                 position += 1 + columns[i].Length * 2;
             }
+            string insert = String.Format("INSERT INTO {0} ({1}) VALUES (@{2})", i_Table, String.Join(", ", columns), String.Join(", @", columns));
             int rows = 0;
             lock (_database)
             {
                 for (; i_Message[position] == 0xD1; rows++)
                 {
                     position++;
-                    using (SqliteCommand command = new SqliteCommand(String.Format("INSERT INTO {0} ({1}) VALUES (@{2})", i_Table, String.Join(", ", columns), String.Join(", @", columns)), _database))
+                    using (SqliteCommand command = new SqliteCommand(insert, _database))
                     {
                         foreach (string column in columns)
                         {
