@@ -1,6 +1,6 @@
 // Stand-in for SQL Server, for tests and tries only (no SQL Server can be had here). It listens on 127.0.0.1,
 // speaks the part of the TDS protocol that System.Data.SqlClient uses for the settings providers (login, batches,
-// sp_executesql with string parameters, SqlBulkCopy) and hands the SQL on to one in-memory SQLite database.
+// sp_executesql with string parameters, SqlBulkCopy, transactions) and hands the SQL on to one in-memory SQLite database.
 // Start: dotnet run --project stubs/SqlServerStandIn -- PORT [SCHEMA.sql]
 using System;
 using System.Collections.Generic;
@@ -103,6 +103,12 @@ namespace Cannoli.Stubs
                                 case 0x07: // bulk load data that follows "insert bulk"
                                     BulkInsert(writer, message, bulkTable);
                                     break;
+                                case 0x06: // attention: the client gave up the request it was sending
+                                    WriteDone(writer, 0xFD, 0x20, 0);
+                                    break;
+                                case 0x0E: // transaction manager request
+                                    Transaction(writer, message);
+                                    break;
                                 default:
                                     throw new NotSupportedException(String.Format("TDS message type ({0}) not supported by the stand-in", type));
                             }
@@ -202,6 +208,22 @@ namespace Cannoli.Stubs
                 }
             }
             WriteDone(i_Writer, 0xFD, 0x10, rows);
+        }
+
+        private static void Transaction(BinaryWriter i_Writer, byte[] i_Message)
+        {
+            // begin, commit or roll back, on the one database; ENVCHANGE 8 hands the client a transaction descriptor, 9 and 10 end it
+            ushort request = BitConverter.ToUInt16(i_Message, BitConverter.ToInt32(i_Message, 0));
+            if (request < 5 || request > 8 || request == 6) throw new NotSupportedException(String.Format("Transaction request ({0}) not supported by the stand-in", request));
+            i_Writer.Write((byte)0xE3);
+            if (request == 5)
+            {
+                i_Writer.Write(new byte[] { 0x0B, 0x00, 0x08, 0x08 });
+                i_Writer.Write(1L);
+                i_Writer.Write((byte)0x00);
+            }
+            else i_Writer.Write(new byte[] { 0x03, 0x00, (byte)(request == 7 ? 0x09 : 0x0A), 0x00, 0x00 });
+            Execute(i_Writer, request == 5 ? "BEGIN" : request == 7 ? "COMMIT" : "ROLLBACK", new Dictionary<string, string>(), 0xFD);
         }
 
         private static string ReadNVarChar(byte[] i_Message, ref int i_Position)

@@ -58,6 +58,12 @@ namespace Cannoli.Tests
             reloaded.Load();
             Assert.Equal("dark", reloaded.Get<string>("theme"));
             Assert.False(new SqlWithCacheSettingsProvider(Repository("dave")).Contains("theme"));
+
+            // a failed bulk copy leaves the saved rows in place
+            reloaded.Set("Theme", new string('x', 4001));
+            Assert.ThrowsAny<Exception>(() => reloaded.Save());
+            reloaded.Load();
+            Assert.Equal("dark", reloaded.Get<string>("theme"));
         }
     }
 }

@@ -58,17 +58,21 @@ namespace Cannoli.UniversalSettings
             using (SqlConnection cn = new SqlConnection(_sqlRepository.ConnectionString))
             {
                 cn.Open();
-                using (SqlCommand cmd = new SqlCommand("DELETE FROM Settings WHERE userIdentifier = @id", cn))
+                using (SqlTransaction transaction = cn.BeginTransaction())
                 {
-                    cmd.Parameters.AddWithValue("@id", _sqlRepository.UserToken ?? "");
-                    cmd.ExecuteNonQuery();
+                    using (SqlCommand cmd = new SqlCommand("DELETE FROM Settings WHERE userIdentifier = @id", cn, transaction))
+                    {
+                        cmd.Parameters.AddWithValue("@id", _sqlRepository.UserToken ?? "");
+                        cmd.ExecuteNonQuery();
+                    }
+                    using (SqlBulkCopy sqlBulkCopy = new SqlBulkCopy(cn, SqlBulkCopyOptions.Default, transaction))
+                    {
+                        sqlBulkCopy.BulkCopyTimeout = 600;
+                        sqlBulkCopy.DestinationTableName = "Settings";
+                        sqlBulkCopy.WriteToServer(dataTable);
+                    }
+                    transaction.Commit();
                 }
-            }
-            using (SqlBulkCopy sqlBulkCopy = new SqlBulkCopy(_sqlRepository.ConnectionString))
-            {
-                sqlBulkCopy.BulkCopyTimeout = 600;
-                sqlBulkCopy.DestinationTableName = "Settings";
-                sqlBulkCopy.WriteToServer(dataTable);
             }
             _isDirty = false;
         }
