@@ -64,6 +64,13 @@ namespace Cannoli.Tests
             Assert.ThrowsAny<Exception>(() => reloaded.Save());
             reloaded.Load();
             Assert.Equal("dark", reloaded.Get<string>("theme"));
+
+            // without a user token the rows are saved and found under the empty one
+            Settings.Intialize(new SqlWithCacheSettingsProvider(Repository(null)));
+            Settings.Set("Theme", "plain");
+            Settings.Save();
+            Settings.Intialize(new SqlWithCacheSettingsProvider(Repository(null)));
+            Assert.Equal("plain", Settings.Get<string>("Theme"));
         }
     }
 }

@@ -52,7 +52,7 @@ namespace Cannoli.UniversalSettings
                 {
                     keyValuePair.Key,
                     keyValuePair.Value,
-                     _sqlRepository.UserToken
+                     _sqlRepository.UserToken ?? ""
                 });
             }
             using (SqlConnection cn = new SqlConnection(_sqlRepository.ConnectionString))
