@@ -68,7 +68,7 @@ namespace Cannoli.Tests
             provider.Set("Volume", 7);
             provider.Set("Color", Color.Green);
             provider.Set("Window", new Window { Title = "first", Width = 1 });
-            provider.Set("Window", new Window { Title = "main", Width = 640 });
+            provider.Set("Window", new Window { Title = "main café", Width = 640 });
             provider.Save();
 
             XmlSettingsProvider reloaded = new XmlSettingsProvider { Repository = repository };
@@ -77,7 +77,7 @@ namespace Cannoli.Tests
             Assert.Equal(7, reloaded.Get<int>("volume"));
             Assert.Equal(Color.Green, reloaded.Get<Color>("color"));
             Window window = reloaded.Get<Window>("window");
-            Assert.Equal("main", window.Title);
+            Assert.Equal("main café", window.Title);
             Assert.Equal(640, window.Width);
         }
 

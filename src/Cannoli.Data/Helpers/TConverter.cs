@@ -44,7 +44,7 @@ namespace Cannoli.UniversalSettings.Helpers
                 {
                     XmlSerializer xmlserializer = new XmlSerializer(typeof(T));
                     xmlserializer.Serialize(streamWriter, i_Obj);
-                    return XElement.Parse(Encoding.ASCII.GetString(memoryStream.ToArray()));
+                    return XElement.Parse(Encoding.UTF8.GetString(memoryStream.ToArray()));
                 }
             }
         }
