@@ -79,6 +79,12 @@ namespace Cannoli.Tests
             Window window = reloaded.Get<Window>("window");
             Assert.Equal("main café", window.Title);
             Assert.Equal(640, window.Width);
+
+            // a stored object that does not read back gives the default and keeps its element
+            File.WriteAllText(repository.FileName, "<config><window><Width>wide</Width></window></config>");
+            reloaded.Load();
+            Assert.Null(reloaded.Get<Window>("window"));
+            Assert.True(reloaded.Contains("window"));
         }
 
         [Fact]

@@ -43,8 +43,14 @@ namespace Cannoli.UniversalSettings
                 else if (typeof(T).Assembly!=typeof(Object).Assembly)
                 {
                     elm.Name = typeof (T).Name;
-                    t =TConverter.FromXElement<T>(elm);
-                    elm.Name = i_ElementName;
+                    try
+                    {
+                        t =TConverter.FromXElement<T>(elm);
+                    }
+                    finally
+                    {
+                        elm.Name = i_ElementName;
+                    }
                 }
                 else t = (T)TConverter.ChangeType(typeof(T), elm.Value);
 
