@@ -96,6 +96,7 @@ namespace Cannoli.Tests
             LocalRepository fromAssembly = new LocalRepository("Beta");
             Assert.Equal(Path.Combine(user, "Cannoli.Tests", "Cannoli.Tests Beta", "Settings.xml"), fromAssembly.FileName);
             Assert.Equal(Scope.User, fromAssembly.Scope);
+            Assert.Equal(Path.Combine(user, "Cannoli.Tests", "Gamma Beta", "Settings.xml"), new LocalRepository(typeof(ProviderTests).Assembly, "Gamma", "Beta").FileName);
             LocalRepository onMachine = new LocalRepository("Acme", "Demo", "Demo.xml", Scope.Machine);
             Assert.Equal(Path.Combine(machine, "Acme", "Demo", "Demo.xml"), onMachine.FileName);
             Assert.Equal(Scope.Machine, onMachine.Scope);

@@ -29,6 +29,7 @@ namespace Cannoli.UniversalSettings
             string productName;
             string companyName;
             ExtractInfoFromAssembly(i_Assembly, i_Identifier, out productName, out companyName);
+            if (!String.IsNullOrEmpty(i_Identifier)) i_ProductName = i_ProductName + " " + i_Identifier;
             BuildSettingsFilename(i_Scope, companyName, i_ProductName, "Settings.xml");
         }
 
