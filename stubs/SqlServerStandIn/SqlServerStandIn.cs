@@ -212,7 +212,7 @@ namespace Cannoli.Stubs
 
         private static void Transaction(BinaryWriter i_Writer, byte[] i_Message)
         {
-            // begin, commit or roll back, on the one database; ENVCHANGE 8 hands the client a transaction descriptor, 9 and 10 end it
+            // begin, commit or roll back, on the one database that all connections share; ENVCHANGE 8 hands the client a transaction descriptor, 9 and 10 end it
             ushort request = BitConverter.ToUInt16(i_Message, BitConverter.ToInt32(i_Message, 0));
             if (request < 5 || request > 8 || request == 6) throw new NotSupportedException(String.Format("Transaction request ({0}) not supported by the stand-in", request));
             i_Writer.Write((byte)0xE3);
