@@ -55,7 +55,7 @@ namespace Cannoli.UniversalSettings
             SqlCommand cmd = (int)exists.ExecuteScalar() > 0 ? new SqlCommand("UPDATE Settings SET settingValue = @value WHERE settingKey = @key AND userIdentifier = @id", _db) : new SqlCommand("INSERT into Settings (settingKey, settingValue, userIdentifier) VALUES (@key, @value, @id)", _db);
             cmd.Parameters.AddWithValue("@key", i_ElementName);
             cmd.Parameters.AddWithValue("@value", i_Value.ToString());
-            cmd.Parameters.AddWithValue("@Id", _sqlRepository.UserToken);
+            cmd.Parameters.AddWithValue("@id", _sqlRepository.UserToken);
             cmd.ExecuteScalar();
         }
 
