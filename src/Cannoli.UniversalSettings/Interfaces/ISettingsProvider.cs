@@ -1,11 +1,5 @@
 namespace Cannoli.UniversalSettings.Interfaces
 {
-    #region
-
-    using System.Resources;
-
-    #endregion
-
     public interface ISettingsProvider
     {
         string Name { get; set; }

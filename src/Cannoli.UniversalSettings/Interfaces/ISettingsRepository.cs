@@ -1,10 +1,5 @@
 namespace Cannoli.UniversalSettings.Interfaces
 {
-    #region
-
-
-    #endregion
-
     public enum Scope
     {
         Family, Machine, User
